@@ -50,27 +50,27 @@ namespace JalvoNia.Acad
             if (name.StartsWith("DS_", StringComparison.OrdinalIgnoreCase))
                 name = name.Substring(3);
 
-            if (string.Compare(name, "BPLOTSCAN", StringComparison.OrdinalIgnoreCase) == 0)
+            if (string.Compare(name, "JALVONIASCAN", StringComparison.OrdinalIgnoreCase) == 0)
             {
                 Commands.Run("scan");
                 return;
             }
-            if (string.Compare(name, "BPLOTSET", StringComparison.OrdinalIgnoreCase) == 0)
+            if (string.Compare(name, "JALVONIASET", StringComparison.OrdinalIgnoreCase) == 0)
             {
                 Commands.Run("set");
                 return;
             }
-            if (string.Compare(name, "BPLOTREG", StringComparison.OrdinalIgnoreCase) == 0)
+            if (string.Compare(name, "JALVONIAREG", StringComparison.OrdinalIgnoreCase) == 0)
             {
                 Commands.Run("reg");
                 return;
             }
-            if (string.Compare(name, "BPLOTABOUT", StringComparison.OrdinalIgnoreCase) == 0)
+            if (string.Compare(name, "JALVONIAABOUT", StringComparison.OrdinalIgnoreCase) == 0)
             {
                 Commands.Run("about");
                 return;
             }
-            if (string.Compare(name, "BPLOT", StringComparison.OrdinalIgnoreCase) == 0)
+            if (string.Compare(name, "JALVONIA", StringComparison.OrdinalIgnoreCase) == 0)
                 Commands.Run("plot");
         }
     }
