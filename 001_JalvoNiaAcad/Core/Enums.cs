@@ -90,8 +90,6 @@ namespace JalvoNia.Core
     {
         /// <summary>Folder of the drawing being plotted.</summary>
         DrawingFolder = 0,
-        /// <summary>A "PDF" folder beside the drawing.</summary>
-        DrawingSubfolder,
         Documents,
         Desktop,
         Custom

@@ -87,7 +87,7 @@ namespace JalvoNia.Core
             }
             if (code == null || code.Trim().Length == 0)
             {
-                _reason = "未注册";
+                _reason = string.Empty;
                 return LicenseState.Unregistered;
             }
             string reason;
@@ -107,7 +107,8 @@ namespace JalvoNia.Core
             {
                 return "已注册（机器码 " + MachineCode() + "）";
             }
-            return "迪速批量打印 未注册：" + _reason + "。请用 JALVONIAREG 输入注册码（机器码 " + MachineCode() + "）";
+            string why = _reason.Length == 0 ? string.Empty : "：" + _reason;
+            return "迪速批量打印 未注册" + why + "。请用 JALVONIAREG 输入注册码（机器码 " + MachineCode() + "）";
         }
 
         /// <summary>
