@@ -946,9 +946,9 @@ namespace JalvoNia.Acad
                 options.Keywords.Add("E", "E", "结束(E)");
                 options.AllowNone = true;
                 PromptResult result = doc.Editor.GetKeywords(options);
-                // Choosing E ends the sequence, and so does an empty reply.
-                if (result.Status == PromptStatus.None || (result.Status == PromptStatus.OK && result.StringResult == "E")) return false;
-                return true;
+                // Enter or space (an empty reply) goes on; E or Esc ends the sequence.
+                if (result.Status == PromptStatus.OK && result.StringResult == "E") return false;
+                return result.Status == PromptStatus.None || result.Status == PromptStatus.OK;
             }
             catch
             {
@@ -987,6 +987,7 @@ namespace JalvoNia.Acad
         private long _plotLtSeenSize;
         private DateTime _plotLtSizeStableSince;
         private bool _ltBatchArmed;
+        private readonly HashSet<PlotSheet> _ltSent = new HashSet<PlotSheet>();
         private DateTime _ltBatchStart;
         private static AcadSession _asyncPlotSession;
 
@@ -1044,7 +1045,9 @@ namespace JalvoNia.Acad
             // Stops the batch script from being sent twice in one queue.
             if (_ltBatchArmed) { PreviewTrace("plot-lt-batch-already"); return; }
             if (_plotQueue == null || _plotQueue.Count == 0) return;
-            PlotSheet first = _plotQueue[0];
+            // Each batch takes the unsent sheets of one drawing; the next drawing follows when it ends.
+            PlotSheet first = _plotQueue.Find(s => s != null && !_ltSent.Contains(s));
+            if (first == null) return;
             // The full path is used as the key so that different spellings of one drawing match. A
             // blank source gives an empty key, and OpenRead turns that into the active document.
             string key = TextUtil.IsBlank(first.SourceFile) ? string.Empty : Path.GetFullPath(first.SourceFile);
@@ -1061,10 +1064,13 @@ namespace JalvoNia.Acad
             }
             else Activate(_plotDoc);
 
-            if (_plotLog != null) _plotLog.Info("LT 批脚本一次出图 共 " + _plotQueue.Count + " 张");
-            // All queued sheets go out in one script. From here on, progress comes only from
-            // checking the output files.
-            LtPlotScript.PlotAll(_plotDoc, _plotQueue, _plotScheme, _plotLog);
+            List<PlotSheet> batch = _plotQueue.FindAll(s => s != null && !_ltSent.Contains(s)
+                && string.Equals(TextUtil.IsBlank(s.SourceFile) ? string.Empty : Path.GetFullPath(s.SourceFile), key, StringComparison.OrdinalIgnoreCase));
+            _ltSent.UnionWith(batch);
+            if (_plotLog != null) _plotLog.Info("LT 批脚本一次出图 共 " + batch.Count + " 张");
+            // All queued sheets of this drawing go out in one script. From here on, progress comes
+            // only from checking the output files.
+            LtPlotScript.PlotAll(_plotDoc, batch, _plotScheme, _plotLog);
             _ltBatchArmed = true;
             _ltBatchStart = System.DateTime.UtcNow;
             _plotPendingStart = System.DateTime.UtcNow;
@@ -1109,7 +1115,7 @@ namespace JalvoNia.Acad
             for (int i = 0; i < _plotQueue.Count; i++)
             {
                 PlotSheet s = _plotQueue[i];
-                if (s == null) continue;
+                if (s == null || !_ltSent.Contains(s)) continue;
                 if (s.State == SheetState.Failed) { fail++; continue; }
                 string path = s.OutputPath;
                 FileOutputFormat fmt = FileOutputDevices.FormatOf(_plotScheme);
@@ -1170,6 +1176,13 @@ namespace JalvoNia.Acad
             // passed. After that, pending sheets keep their current state and the queue is
             // finished anyway.
             if (pending > 0 && elapsed < 180000) { ArmLtPoll(600); return true; }
+            if (_plotQueue.Exists(s => s != null && !_ltSent.Contains(s)))
+            {
+                _ltBatchArmed = false;
+                StartLtBatchPlot();
+                ArmLtPoll(600);
+                return true;
+            }
             _plotIndex = _plotQueue.Count;
             _ltBatchArmed = false;
             _plotPendingSheet = null;
@@ -1205,6 +1218,7 @@ namespace JalvoNia.Acad
             _plotLtSeenSize = -1;
             _plotLtSizeStableSince = DateTime.MinValue;
             _ltBatchArmed = false;
+            _ltSent.Clear();
             _ltBatchStart = DateTime.MinValue;
             try
             {

@@ -97,7 +97,7 @@ namespace JalvoNia.Acad
                     return;
                 PreviewTrace("lt-plot-cancel-busy");
                 if (doc != null)
-                    doc.SendStringToExecute("", true, false, false);
+                    doc.SendStringToExecute("\u0003\u0003", true, false, false);
             }
             catch (Exception) { }
         }

@@ -22,7 +22,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double Numerator { get; }
         public double Denominator { get; }
         public double ScaleFactor => Denominator == 0 ? 0 : Numerator / Denominator;
-        public override string ToString() => Numerator + ":" + Denominator;
     }
 
     /// <summary>A page setup. Its state is changed through PlotSettingsValidator (or by the drawing loader).</summary>
@@ -30,28 +29,46 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public PlotSettings(bool modelType)
         {
+            PlotType = PlotType.Layout;
             ModelType = modelType;
-            PlotType = modelType ? PlotType.Extents : PlotType.Layout;
         }
 
         protected PlotSettings() : this(false)
         {
         }
 
-        public bool ModelType { get; internal set; }
+        private bool _modelType;
+
+        /// <summary>True for the Model layout; a model page setup cannot use PlotType.Layout (it becomes Extents).</summary>
+        public bool ModelType
+        {
+            get { return _modelType; }
+            internal set
+            {
+                _modelType = value;
+                if (value && PlotType == PlotType.Layout)
+                {
+                    PlotType = PlotType.Extents;
+                }
+            }
+        }
         public string PlotConfigurationName { get; internal set; } = "None";
         public string CanonicalMediaName { get; internal set; } = "";
         public string CurrentStyleSheet { get; internal set; } = "";
         public bool PlotCentered { get; internal set; }
         public Point2d PlotOrigin { get; internal set; }
-        /// <summary>Unprintable margins of the medium in mm (MinPoint = left/bottom, MaxPoint = right/top).</summary>
-        public Extents2d PlotPaperMargins { get; internal set; }
-        /// <summary>Size of the medium in mm (X = width, Y = height, unrotated).</summary>
-        public Point2d PlotPaperSize { get; internal set; } = new Point2d(210, 297);
+        /// <summary>Size of the medium in mm (pixels on raster devices), X = width, Y = height, unrotated.</summary>
+        internal Point2d PaperSizeMm { get; set; } = new Point2d(210, 297);
+        /// <summary>Unprintable margins in mm: MinPoint = left/bottom, MaxPoint = right/top.</summary>
+        internal Extents2d MarginsMm { get; set; } = new Extents2d(0, 0, 0, 0);
+        public Point2d PlotPaperSize => new Point2d(PaperSizeMm.X / UnitMm, PaperSizeMm.Y / UnitMm);
+        public Extents2d PlotPaperMargins => new Extents2d(MarginsMm.MinPoint.X / UnitMm, MarginsMm.MinPoint.Y / UnitMm,
+            MarginsMm.MaxPoint.X / UnitMm, MarginsMm.MaxPoint.Y / UnitMm);
+        private double UnitMm => PlotPaperUnits == PlotPaperUnit.Inches ? 25.4 : 1.0;
         public PlotRotation PlotRotation { get; internal set; }
         public PlotPaperUnit PlotPaperUnits { get; internal set; } = PlotPaperUnit.Millimeters;
         public PlotType PlotType { get; internal set; }
-        public Extents2d PlotWindowArea { get; internal set; }
+        public Extents2d PlotWindowArea { get; internal set; } = new Extents2d(0, 0, 0, 0);
         public bool UseStandardScale { get; internal set; } = true;
         public StdScaleType StdScaleType { get; internal set; } = StdScaleType.ScaleToFit;
         public CustomScale CustomPrintScale { get; internal set; } = new CustomScale(1, 1);
@@ -60,11 +77,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool PlotPlotStyles { get; set; } = true;
         public ShadePlotResLevel ShadePlotResLevel { get; set; } = ShadePlotResLevel.Normal;
         public short ShadePlotCustomDpi { get; set; } = 300;
-
-        /// <summary>Plot scale as paper mm per drawing unit; 0 means scale to fit.</summary>
-        public double ScaleFactor => UseStandardScale
-            ? (StdScaleType == StdScaleType.ScaleToFit ? 0 : 1)
-            : CustomPrintScale.ScaleFactor;
 
         public void CopyFrom(DBObject source)
         {
@@ -78,8 +90,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             CurrentStyleSheet = s.CurrentStyleSheet;
             PlotCentered = s.PlotCentered;
             PlotOrigin = s.PlotOrigin;
-            PlotPaperMargins = s.PlotPaperMargins;
-            PlotPaperSize = s.PlotPaperSize;
+            MarginsMm = s.MarginsMm;
+            PaperSizeMm = s.PaperSizeMm;
             PlotRotation = s.PlotRotation;
             PlotPaperUnits = s.PlotPaperUnits;
             PlotType = s.PlotType;
