@@ -16,6 +16,7 @@ namespace JalvoNia.Tests
     internal static class TestHost
     {
         private static bool _loaded;
+        private static Autodesk.AutoCAD.ApplicationServices.Document _sample;
 
         public static string WorkDir { get; private set; }
 
@@ -23,14 +24,27 @@ namespace JalvoNia.Tests
         {
             if (_loaded)
             {
+                // Each test starts with the sample drawing alone, whatever an earlier test left open.
+                var others = new List<Autodesk.AutoCAD.ApplicationServices.Document>();
+                foreach (Autodesk.AutoCAD.ApplicationServices.Document doc in Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager)
+                {
+                    if (doc != _sample)
+                    {
+                        others.Add(doc);
+                    }
+                }
+                others.ForEach(Autodesk.AutoCAD.ApplicationServices.DocumentExtension.CloseAndDiscard);
+                Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument = _sample;
                 return;
             }
             _loaded = true;
             Environment.SetEnvironmentVariable("ACADLT_NO_PREVIEW_WINDOW", "1");
             WorkDir = Path.Combine(Path.GetTempPath(), "jalvonia-tests-" + Guid.NewGuid().ToString("N").Substring(0, 8));
             Directory.CreateDirectory(WorkDir);
+            // MainForm keeps its settings under ApplicationData (XDG_CONFIG_HOME under Mono): not the user's.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(WorkDir, "config"));
             Host.RootFolder = Path.Combine(WorkDir, "root");
-            Host.Open(Sample("sample.dwg"));
+            _sample = Host.Open(Sample("sample.dwg"));
             Host.LoadPlugin(typeof(JalvoNia.Acad.PluginApp).Assembly.Location);
             // The ribbon is built on Idle, a moment after load.
             for (int i = 0; i < 10; i++)

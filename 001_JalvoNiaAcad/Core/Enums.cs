@@ -50,9 +50,9 @@ namespace JalvoNia.Core
     /// <summary>How a frame size that is no exact catalogue paper is named.</summary>
     public enum ExtendedPaperNaming
     {
-        /// <summary>Only standard A0–A4 sizes (either orientation) within tolerance.</summary>
+        /// <summary>Only standard A0–A5 sizes (either orientation) within tolerance.</summary>
         Off = 0,
-        /// <summary>Also the A-series lengthened sizes (A1+1/4 …) and the B series.</summary>
+        /// <summary>Also the A-series lengthened sizes (A1+1/4 …).</summary>
         Extended,
         /// <summary>The nearest catalogue paper that the frame fits, whatever the difference.</summary>
         NearestPaper

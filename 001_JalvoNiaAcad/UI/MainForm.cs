@@ -30,7 +30,7 @@ namespace JalvoNia.UI
         private readonly ComboBox _orientation = Combo(false, "自动（随图框）", "横向", "纵向");
         private readonly ComboBox _scale = Combo(false, "布满图纸", "1:1", "自定义 1:N");
         private readonly ComboBox _format = Combo(false, "PDF", "DWF", "PLT", "EPS", "JPG", "PNG");
-        private readonly ComboBox _dirPreset = Combo(false, "图纸所在文件夹", "图纸旁 PDF 文件夹", "我的文档", "桌面", "自定义");
+        private readonly ComboBox _dirPreset = Combo(false, "图纸所在文件夹", "我的文档", "桌面", "自定义");
         private readonly ComboBox _conflict = Combo(false, "同名自动改名", "覆盖");
         private readonly NumericUpDown _denominator = Number(0.01m, 100000m, 2);
         private readonly NumericUpDown _copies = Number(1, 99, 0);

@@ -664,6 +664,7 @@ namespace JalvoNia.Acad
             // As in the native editor, dragging right to left selects by crossing and left to
             // right by window.
             bool crossing = p2.X < p1.X;
+            ClearFrameMarks();
             ObjectId[] ids = CollectIdsInRect(doc, p1, p2, crossing);
             if (ids == null || ids.Length == 0) return false;
             return ApplyFrameSelection(doc, job, log, ids);
@@ -747,6 +748,7 @@ namespace JalvoNia.Acad
                 log.Info("未指定图框块和图层，按当前候选源（PLine/直线/图块）继续识别");
             // Earlier results are always discarded before scanning.
             job.Sheets.Clear();
+            ClearFrameMarks();
             List<string> files = FilesToScan(job);
             // With no file list and the current drawing as source, the active drawing is scanned
             // by path.
@@ -1176,7 +1178,10 @@ namespace JalvoNia.Acad
             // passed. After that, pending sheets keep their current state and the queue is
             // finished anyway.
             if (pending > 0 && elapsed < 180000) { ArmLtPoll(600); return true; }
-            if (_plotQueue.Exists(s => s != null && !_ltSent.Contains(s)))
+            // A cancel of the rest keeps the next drawing's batch from being sent.
+            if (_plotState != null && _plotState.CancelRemaining)
+                foreach (PlotSheet s in _plotQueue.FindAll(q => q != null && !_ltSent.Contains(q))) { s.State = SheetState.Cancelled; s.Status = "未打印"; }
+            else if (_plotQueue.Exists(s => s != null && !_ltSent.Contains(s)))
             {
                 _ltBatchArmed = false;
                 StartLtBatchPlot();

@@ -80,11 +80,12 @@ namespace JalvoNia.Acad
             // Forward slashes keep the path valid inside the LISP string, where a backslash starts
             // an escape.
             string f = _ltResultPath.Replace("\\", "/");
-            // Writes CANCEL if either point is cancelled. Otherwise it writes x1,y1,x2,y2 in
-            // decimal mode with 12 places.
+            // Writes CANCEL on Enter at either point and, through *error*, on Esc, which aborts the
+            // expression. Otherwise it writes x1,y1,x2,y2 in decimal mode with 12 places.
             string lisp =
                 "(progn"
                 + "(setq __ds_out \"" + f + "\")"
+                + "(setq __ds_err *error*)(defun *error* (m) (setq *error* __ds_err __ds_f (open __ds_out \"w\")) (write-line \"CANCEL\" __ds_f) (close __ds_f) (princ))"
                 + "(setq __ds_p1 (getpoint \"\\n指定框选第一个角点: \"))"
                 + "(if (not __ds_p1)"
                 + "(progn (setq __ds_f (open __ds_out \"w\")) (write-line \"CANCEL\" __ds_f) (close __ds_f))"
@@ -95,7 +96,7 @@ namespace JalvoNia.Acad
                 + "(write-line \"CANCEL\" __ds_f)"
                 + "(write-line (strcat (rtos (car __ds_p1) 2 12) \",\" (rtos (cadr __ds_p1) 2 12) \",\" (rtos (car __ds_p2) 2 12) \",\" (rtos (cadr __ds_p2) 2 12)) __ds_f))"
                 + "(close __ds_f)))"
-                + "(princ)) ";
+                + "(setq *error* __ds_err)(princ)) ";
             try
             {
                 // Two Ctrl+C characters cancel any running command before the pick expression is

@@ -55,7 +55,7 @@ internal static partial class FrameScanner
                     // inner border and title-block lines can't form extra rectangles.
                     edges = FilterEdgesOutsideFrames(edges, frames);
                     AppendLineRects(edges, frames, sourceFile, layout);
-                    frames = FrameRules.CleanFrames(frames, settings.ExcludeRatio, 0.01);
+                    frames = FrameRules.CleanFrames(frames, settings.ExcludeRatio, 0.01).FindAll(f => AcceptWindow(f, job));
                 }
                 else if (settings.OuterFramesOnly)
                 {

@@ -30,6 +30,9 @@ namespace JalvoNia.Acad
             string device = TextUtil.IsBlank(scheme.DeviceName) ? "DWG To PDF.pc3" : scheme.DeviceName.Trim();
             if (device.IndexOf("Microsoft Print to PDF", StringComparison.OrdinalIgnoreCase) >= 0)
                 device = "DWG To PDF.pc3";
+            // The P_(…) raster sizes that ResolvePaper names are added only to the plug-in's own image plotters.
+            if (ImageRasterMedia.IsImageOutput(scheme))
+                device = scheme.FileOutputFormat == FileOutputFormat.Jpg ? VirtualPlotterDeploy.JpgPc3Name : VirtualPlotterDeploy.PngPc3Name;
             device = Pc3AutoOpen.EnsureNoViewerOpen(device, log);
 
             string style = MapStyle(scheme);
@@ -107,6 +110,9 @@ namespace JalvoNia.Acad
             if (ImageRasterMedia.IsImageOutput(scheme))
             {
                 string imageMedia = PlotRunner.ResolveImageAutoMediaPublic(sheet, scheme);
+                double w = 0, h = 0;
+                if (FileOutputDevices.TryParseCustomSize(imageMedia, ref w, ref h))
+                    RasterPaperFile.Ensure(scheme.FileOutputFormat != FileOutputFormat.Jpg, w, h);
                 if (!TextUtil.IsBlank(imageMedia))
                     return imageMedia;
             }

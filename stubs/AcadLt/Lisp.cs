@@ -13,8 +13,9 @@ namespace AcadLt
 {
     /// <summary>
     /// Evaluates AutoLISP expressions typed at the command line. Only these functions exist: progn, setq, if,
-    /// not, getpoint, getcorner, open, write-line, close, strcat, rtos, car, cadr, princ. Points are lists
-    /// (x y z); nil is null; Esc at a get- function aborts the expression with "; error: Function cancelled".
+    /// defun, not, getpoint, getcorner, open, write-line, close, strcat, rtos, car, cadr, princ. Points are lists
+    /// (x y z); nil is null; Esc at a get- function aborts the expression with "; error: Function cancelled",
+    /// or calls the user's *error* function with that message when one is defined.
     /// </summary>
     internal static class Lisp
     {
@@ -29,6 +30,12 @@ namespace AcadLt
 
         private sealed class Cancelled : System.Exception
         {
+        }
+
+        /// <summary>A function made by defun: (defun name (params / locals) body...).</summary>
+        private sealed class Function
+        {
+            public List<object> Def;
         }
 
         internal static void Run(string text)
@@ -49,11 +56,60 @@ namespace AcadLt
             }
             catch (Cancelled)
             {
-                Host.Write("\n; error: Function cancelled");
+                Fail("Function cancelled");
+            }
+            catch (System.Exception ex)
+            {
+                Fail(ex.Message);
+            }
+        }
+
+        private static void Fail(string message)
+        {
+            object handler;
+            if (!_vars.TryGetValue("*error*", out handler) || !(handler is Function))
+            {
+                Host.Write("\n; error: " + message);
+                return;
+            }
+            try
+            {
+                Apply((Function)handler, new List<object> { message });
             }
             catch (System.Exception ex)
             {
                 Host.Write("\n; error: " + ex.Message);
+            }
+        }
+
+        private static object Apply(Function f, List<object> args)
+        {
+            var saved = new Dictionary<string, object>();
+            bool local = false;
+            int n = 0;
+            foreach (Symbol p in (List<object>)f.Def[2])
+            {
+                if (p.Name == "/")
+                {
+                    local = true;
+                    continue;
+                }
+                object old;
+                _vars.TryGetValue(p.Name, out old);
+                saved[p.Name] = old;
+                _vars[p.Name] = local || n >= args.Count ? null : args[n++];
+            }
+            try
+            {
+                object r = null;
+                for (int i = 3; i < f.Def.Count; i++)
+                    r = Eval(f.Def[i]);
+                return r;
+            }
+            finally
+            {
+                foreach (KeyValuePair<string, object> kv in saved)
+                    _vars[kv.Key] = kv.Value;
             }
         }
 
@@ -145,10 +201,16 @@ namespace AcadLt
                 }
                 case "if":
                     return Truthy(Eval(list[1])) ? Eval(list[2]) : (list.Count > 3 ? Eval(list[3]) : null);
+                case "defun":
+                    _vars[((Symbol)list[1]).Name] = new Function { Def = list };
+                    return list[1];
             }
             var args = new List<object>();
             for (int i = 1; i < list.Count; i++)
                 args.Add(Eval(list[i]));
+            object user;
+            if (_vars.TryGetValue(fn, out user) && user is Function)
+                return Apply((Function)user, args);
             return Call(fn, args);
         }
 
@@ -256,6 +318,8 @@ namespace AcadLt
                 return ((double)v).ToString("0.######", CultureInfo.InvariantCulture);
             if (v is string)
                 return "\"" + v + "\"";
+            if (v is Symbol)
+                return ((Symbol)v).Name.ToUpperInvariant();
             var list = v as List<object>;
             if (list != null)
             {

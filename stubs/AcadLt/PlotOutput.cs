@@ -81,6 +81,8 @@ namespace AcadLt
             double pxPerUnit = Math.Min(sheet.Device.IsRaster ? 1.0 : 4.0, 2000 / Math.Max(sheet.Width, sheet.Height));
             LastPreview?.Dispose();
             LastPreview = Render(sheet, pxPerUnit);
+            Extents2d w = settings.PlotWindowArea;
+            Host.Write(string.Format(Inv, "\nPreview of {0}, window {1:0.##},{2:0.##} - {3:0.##},{4:0.##}\n", layout.LayoutName, w.MinPoint.X, w.MinPoint.Y, w.MaxPoint.X, w.MaxPoint.Y));
             Form owner = Host.MainWindow;
             if (!PreviewWindows || owner == null || owner.IsDisposed || !owner.Visible)
             {
@@ -182,9 +184,20 @@ namespace AcadLt
                     double W = aw * k, H = ah * k;
                     double qx = quarter == 0 ? u : quarter == 1 ? H - v : quarter == 2 ? W - u : v;
                     double qy = quarter == 0 ? v : quarter == 1 ? u : quarter == 2 ? H - v : W - u;
-                    pts[i] = new Point3d(ox + qx, oy + qy, 0);
+                    // A turned plot gives the page turned back (as preview and PDF viewers show it): x,y -> y, width - x.
+                    pts[i] = turned ? new Point3d(oy + qy, sheet.Width - ox - qx, 0) : new Point3d(ox + qx, oy + qy, 0);
                 }
                 sheet.Items.Add(new DrawItem { Points = pts, Closed = item.Closed, Text = item.Text, Layer = item.Layer, ColorIndex = item.ColorIndex, Width = item.Width * k });
+            }
+            if (turned)
+            {
+                double w = sheet.Width, cx1 = sheet.ClipX1, cx2 = sheet.ClipX2;
+                sheet.Width = sheet.Height;
+                sheet.Height = w;
+                sheet.ClipX1 = sheet.ClipY1;
+                sheet.ClipX2 = sheet.ClipY2;
+                sheet.ClipY1 = w - cx2;
+                sheet.ClipY2 = w - cx1;
             }
             return sheet;
         }

@@ -116,7 +116,10 @@ namespace AcadLt
             string a = Ask("\nEnter paper size or [?] <" + ps.CanonicalMediaName + ">: ", string.Empty, true);
             if (a == null)
                 return false;
-            if (a.Trim().Length > 0)
+            // A paper name the device does not have (e.g. a bare "A4") keeps the current paper; the plot goes on.
+            if (a.Trim().Length > 0 && dev != null && dev.FindMedia(a.Trim()) == null)
+                Host.Write("\nPaper size \"" + a.Trim() + "\" not found; the current paper is kept.");
+            else if (a.Trim().Length > 0)
                 Try(errors, () => v.SetCanonicalMediaName(ps, a.Trim()));
             if ((a = Ask("\nEnter paper units [Inches/Millimeters] <Millimeters>: ", "M", false)) == null)
                 return false;
