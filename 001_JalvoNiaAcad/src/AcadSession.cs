@@ -1024,7 +1024,7 @@ namespace JalvoNia.Acad
             if (sess == null) return;
             try
             {
-                // 一次批脚本出全部张。
+                // 每张图纸的全部张各用一次批脚本出图。
                 PreviewTrace("plot-cmd-lt-batch");
                 // A failure here is stored in _plotError and is not rethrown. Polling still
                 // starts, and the poll finishes the queue and reports the error.
@@ -1079,7 +1079,7 @@ namespace JalvoNia.Acad
             _plotIndex = 0;
             if (_plotState != null)
             {
-                // Index is shown as 1 of Total because every sheet is sent at once. The real count
+                // Index is shown as 1 of Total because each drawing's sheets are sent at once. The real count
                 // is updated by the polls.
                 _plotState.Index = 1;
                 _plotState.Total = _plotQueue.Count;
