@@ -82,15 +82,11 @@ namespace JalvoNia.Tests
         public static List<string> Dialogs(Action action)
         {
             var seen = new List<string>();
-            var known = new HashSet<Form>();
-            foreach (Form f in Application.OpenForms)
-            {
-                known.Add(f);
-            }
+            var known = new HashSet<Form>(OpenForms());
             var timer = new Timer { Interval = 50 };
             timer.Tick += delegate
             {
-                foreach (Form f in new List<Form>(OpenForms()))
+                foreach (Form f in OpenForms())
                 {
                     if (known.Contains(f) || !f.Visible)
                     {
@@ -119,7 +115,7 @@ namespace JalvoNia.Tests
             return seen;
         }
 
-        private static IEnumerable<Form> OpenForms()
+        private static List<Form> OpenForms()
         {
             var list = new List<Form>();
             foreach (Form f in Application.OpenForms)
