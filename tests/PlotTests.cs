@@ -64,6 +64,7 @@ namespace JalvoNia.Tests
             return log;
         }
 
+        /// <summary>Pumps as the host window's 100 ms timer does: a script runs one command a turn.</summary>
         private static void Pump(Func<bool> until)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(60);
@@ -71,7 +72,7 @@ namespace JalvoNia.Tests
             {
                 Host.Pump(1);
                 Application.DoEvents();
-                Thread.Sleep(20);
+                Thread.Sleep(100);
             }
         }
 
@@ -214,10 +215,11 @@ namespace JalvoNia.Tests
             PlotJob job = Scan(session, scheme, "sample.dwg", "second.dwg");
             var state = new PlotRunState();
             var seen = new List<string>();
+            // 全部取消 is clicked once the progress shows the first drawing's script running.
             state.ProgressNotice = s =>
             {
-                seen.Add(s.Index + "/" + s.Total);
-                if (!s.CancelRemaining)
+                seen.Add(s.CurrentName + " " + s.Index + "/" + s.Total);
+                if (s.CurrentName == "批脚本出图中…" && !s.CancelRemaining)
                 {
                     s.RequestCancel(true);
                 }
@@ -228,10 +230,32 @@ namespace JalvoNia.Tests
             Assert.All(job.Sheets.Where(s => s.SourceFile.EndsWith("sample.dwg")), s => Assert.Equal(SheetState.Done, s.State));
             Assert.All(job.Sheets.Where(s => s.SourceFile.EndsWith("second.dwg")), s =>
             {
-                Assert.Equal(SheetState.Cancelled, s.State);
+                Assert.Equal("未打印", s.Status);
                 Assert.False(File.Exists(s.OutputPath));
             });
-            Assert.Equal("6/8", seen.Last());
+            Assert.Equal("批脚本 6/8 6/8", seen.Last());
+        }
+
+        [Fact]
+        public void CtrlCEndsARunningBatchScriptBeforeItsLastSheet()
+        {
+            PlotScheme scheme = Scheme("ctrl-c");
+            PlotJob job = Scan(new AcadSession(), scheme, "sample.dwg");
+            var doc = Host.Open(job.Sheets[0].SourceFile);
+            Func<bool> idle = () => Convert.ToInt32(Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable("CMDACTIVE")) == 0;
+
+            string written = TestHost.Written(() =>
+            {
+                LtPlotScript.PlotAll(doc, job.Sheets, scheme, new Log());
+                Pump(() => File.Exists(job.Sheets[0].OutputPath));
+                LtPlotScript.CancelIfBusy(doc);
+                Pump(idle);
+            });
+
+            Assert.True(idle());
+            Assert.Contains("*Cancel*", written);
+            Assert.True(File.Exists(job.Sheets[0].OutputPath));
+            Assert.False(File.Exists(job.Sheets.Last().OutputPath));
         }
 
         [Fact]

@@ -205,6 +205,9 @@ namespace AcadLt
                     }
                     if (token.Trim().Length > 0)
                         RunToken(token.Trim());
+                    // A script runs one command per turn of the message loop: timers, Idle and clicks run between.
+                    if (_script != null)
+                        break;
                 }
             }
             finally
@@ -253,7 +256,8 @@ namespace AcadLt
 
         private static bool TryReadToken(bool allowSpaces, out string token)
         {
-            if (_script != null)
+            // Esc or Ctrl+C typed while a script runs is read before the script's next line.
+            if (_script != null && !(_typed.Length > 0 && (_typed[0] == '\u0003' || _typed[0] == '\u001b')))
             {
                 int p = Scan(_script, _scriptPos, allowSpaces, true, out token);
                 if (p >= 0)
