@@ -161,6 +161,28 @@ namespace JalvoNia.Tests
             Assert.Equal(new[] { "827x585", "1169x827" }, sizes);
         }
 
+        [Fact]
+        public void PltAndEpsWithThePdfDeviceAreWrittenByTheJalvoniaPlottersAndTheSchemeKeepsItsDevice()
+        {
+            var session = new AcadSession();
+            foreach (FileOutputFormat format in new[] { FileOutputFormat.Plt, FileOutputFormat.Eps })
+            {
+                PlotScheme scheme = Scheme("lt-" + format);
+                scheme.FileOutputFormat = format;
+                scheme.DeviceName = "DWG To PDF.pc3";
+                PlotJob job = Scan(session, scheme, "second.dwg");
+
+                Run(session, job, scheme);
+
+                Assert.Equal("DWG To PDF.pc3", scheme.DeviceName);
+                Assert.All(job.Sheets, s =>
+                {
+                    Assert.Equal("成功", s.Status);
+                    Assert.StartsWith(format == FileOutputFormat.Plt ? "\u001b%-12345X" : "%!PS-Adobe", File.ReadAllText(s.OutputPath));
+                });
+            }
+        }
+
         [Theory]
         [InlineData(ConflictPolicy.Rename, "JN-S-01_结构设计总说明 (2).pdf")]
         [InlineData(ConflictPolicy.Overwrite, "JN-S-01_结构设计总说明.pdf")]

@@ -33,6 +33,10 @@ namespace JalvoNia.Acad
             // The P_(…) raster sizes that ResolvePaper names are added only to the plug-in's own image plotters.
             if (ImageRasterMedia.IsImageOutput(scheme))
                 device = scheme.FileOutputFormat == FileOutputFormat.Jpg ? VirtualPlotterDeploy.JpgPc3Name : VirtualPlotterDeploy.PngPc3Name;
+            // PLT/EPS go through a device that writes them, as PlotRunner redirects; the scheme keeps its device.
+            string kept = scheme.DeviceName;
+            try { if (PlotRunner.PrepareSafePltEpsDevicePublic(scheme, log)) device = scheme.DeviceName; }
+            finally { scheme.DeviceName = kept; }
             device = Pc3AutoOpen.EnsureNoViewerOpen(device, log);
 
             string style = MapStyle(scheme);

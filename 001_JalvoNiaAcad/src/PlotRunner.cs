@@ -595,6 +595,11 @@ namespace JalvoNia.Acad
             PrepareLayout(doc, doc.Editor, sheet);
         }
 
+        public static bool PrepareSafePltEpsDevicePublic(PlotScheme scheme, IPlotLog log)
+        {
+            return PrepareSafePltEpsDevice(scheme, log);
+        }
+
         private static PlotInfo BuildInfo(Document doc, PlotSheet sheet, PlotScheme scheme, IPlotLog log)
         {
             using (Transaction tr = doc.Database.TransactionManager.StartTransaction())
