@@ -224,11 +224,16 @@ namespace JalvoNia.Tests
         [InlineData("ESC", "Auto", 6)]
         [InlineData("", "Auto", 6)]
         [InlineData("0,0|ESC", "Auto", 6)]
+        [InlineData("0,0|420,297/ESC", "Window", 6)]
         public void PromptScopeSetsWindowsOrTraversal(string answers, string scope, int sheets)
         {
             using (MainForm form = NewForm())
             {
-                Click(form, "指定范围", answers.Split('|'));
+                // "/" separates clicks of 指定范围.
+                foreach (string click in answers.Split('/'))
+                {
+                    Click(form, "指定范围", click.Split('|'));
+                }
                 Assert.Equal((ScopePick)Enum.Parse(typeof(ScopePick), scope), form.Job.Scope);
                 TestHost.Dialogs(form.Recognize);
                 Assert.Equal(sheets, form.Job.Sheets.Count);

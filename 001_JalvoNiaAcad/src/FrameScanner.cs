@@ -423,7 +423,7 @@ internal static partial class FrameScanner
 
     private static bool AcceptWindow(PlotSheet sheet, PlotJob job)
     {
-        if (job.Scope != ScopePick.Window) return true;
+        if (job.Scope != ScopePick.Window || job.Windows.Count == 0) return true;
         return FrameRules.InsideAny(sheet, job.Windows);
     }
 
