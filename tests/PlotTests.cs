@@ -252,6 +252,7 @@ namespace JalvoNia.Tests
             Assert.All(job.Sheets.Where(s => s.SourceFile.EndsWith("sample.dwg")), s => Assert.Equal(SheetState.Done, s.State));
             Assert.All(job.Sheets.Where(s => s.SourceFile.EndsWith("second.dwg")), s =>
             {
+                Assert.Equal(SheetState.Cancelled, s.State);
                 Assert.Equal("未打印", s.Status);
                 Assert.False(File.Exists(s.OutputPath));
             });
