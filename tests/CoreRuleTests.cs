@@ -201,6 +201,17 @@ TEXT 60,258 5 '平面图'
         }
 
         [Fact]
+        public void UnderlinedMTextTitleLosesItsCodes()
+        {
+            string path = Drawing("mtext.dwg", @"INSUNITS 4
+PLINE closed 0,0 420,0 420,297 0,297
+TEXT 245,10 5 '图号'
+MTEXT 270,10 5 '\LJN-7\l'
+");
+            Assert.Equal("JN-7", Assert.Single(Scan(path, new PlotJob())).DrawingNumber);
+        }
+
+        [Fact]
         public void TangentTextWithoutContentMarksTheTitleUnread()
         {
             string path = Drawing("tangent.dwg", @"INSUNITS 4
@@ -306,6 +317,18 @@ TEXT 200,150 5 'x'
             var scheme = new PlotScheme();
             scheme.Advanced.MarginMm = margin;
             Assert.Equal(expected, PlotRunnerPrivate("AutoMedia", PlotSettingsValidator.Current, settings, sheet, scheme));
+        }
+
+        // A 1:100 A1 frame (84100 × 59400 units) fitted with a -5 mm margin on A1 paper plots at
+        // about 1:106 in drawing units per millimetre, not at its paper size.
+        [Fact]
+        public void FitWithNegativeMarginScalesDrawingUnitsToPaper()
+        {
+            var settings = new PlotSettings(true);
+            PlotSettingsValidator.Current.SetPlotConfigurationName(settings, "DWG To PDF.pc3", "ISO_A1_(841.00_x_594.00_MM)");
+            var sheet = new PlotSheet { MaxX = 84100, MaxY = 59400, WidthMm = 841, HeightMm = 594 };
+            PlotRunnerPrivate("ApplyFitScale", PlotSettingsValidator.Current, settings, sheet, -5.0);
+            Assert.InRange(1 / settings.CustomPrintScale.ScaleFactor, 100, 115);
         }
 
         // Image paper lies the wanted way (PlotTests cover the frame-against-paper rule): the

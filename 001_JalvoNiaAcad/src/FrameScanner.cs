@@ -595,7 +595,7 @@ internal static partial class FrameScanner
 
     /// <summary>
     /// Reads text from the COM object by trying the listed property names in order; the first
-    /// non-blank value wins. Any exception gives null.
+    /// non-blank value wins. A name that cannot be read is skipped; any other exception gives null.
     /// </summary>
     private static string? CustomText(Entity entity)
     {
@@ -607,9 +607,11 @@ internal static partial class FrameScanner
             string[] names = new[] { "TextString", "Text", "Content", "strText", "TextContent" };
             for (int i = 0; i < names.Length; i++)
             {
-                var prop = acad.GetType().GetProperty(names[i]);
-                if (prop == null) continue;
-                object value = prop.GetValue(acad, null);
+                // InvokeMember also reaches a COM wrapper's properties through IDispatch, where
+                // GetProperty finds none.
+                object value;
+                try { value = acad.GetType().InvokeMember(names[i], System.Reflection.BindingFlags.GetProperty, null, acad, null); }
+                catch (Exception) { continue; }
                 if (value != null && !TextUtil.IsBlank(value.ToString())) return value.ToString();
             }
             return null;
@@ -618,9 +620,10 @@ internal static partial class FrameScanner
     }
 
     /// <summary>
-    /// Strips MText formatting. \P, \p and \~ become spaces, any other backslash code is skipped up
-    /// to the next ';', and braces are removed. "{\fArial|b0;AB}\PCD" becomes "AB CD". A backslash
-    /// with no ';' after it drops only itself.
+    /// Strips MText formatting. \P, \p and \~ become spaces, \L, \O, \K and their lower-case
+    /// forms are dropped, any other backslash code is skipped up to the next ';', and braces are
+    /// removed. "{\fArial|b0;AB}\PCD" becomes "AB CD". A backslash with no ';' after it drops only
+    /// itself.
     /// </summary>
     private static string PlainMText(string? contents)
     {
@@ -637,6 +640,12 @@ internal static partial class FrameScanner
                     if (n == 'P' || n == 'p' || n == '~')
                     {
                         sb.Append(' ');
+                        i++;
+                        continue;
+                    }
+                    // Underline, overline and strike-through codes have no ';' and are dropped.
+                    if ("LlOoKk".IndexOf(n) >= 0)
+                    {
                         i++;
                         continue;
                     }
