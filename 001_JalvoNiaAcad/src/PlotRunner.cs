@@ -281,11 +281,13 @@ namespace JalvoNia.Acad
                     WaitUntilEngineFree(2000, false);
                 }
 
-                // The PDFSHX value returned here must reach EndTextAsGeometry on every path after
-                // engine creation. The progress-creation catch and the finally both do this.
+                // The PDFSHX value returned here must reach EndTextAsGeometry on every path. The
+                // engine- and progress-creation catches and the finally do this.
                 object textOld = BeginTextAsGeometry(scheme, log);
                 TraceStep("create-engine");
-                PlotEngine engine = CreateEngineWithRetry(preview, 2500);
+                PlotEngine engine;
+                try { engine = CreateEngineWithRetry(preview, 2500); }
+                catch (Exception) { EndTextAsGeometry(textOld); throw; }
                 TraceStep("create-progress useAcad=" + useAcadProgress);
                 PlotJobProgress progress = null;
                 if (useAcadProgress)
@@ -1977,14 +1979,15 @@ namespace JalvoNia.Acad
             if (sheet.WorldWidth > 1e-9 && sheet.WidthMm > 0)
                 designToMm = sheet.WidthMm / sheet.WorldWidth;
 
-            // The denominator is the larger of the width and height ratios. Example: WorldWidth
-            // 84100 and WidthMm 841 give designToMm 0.01; with WorldHeight 59400 and usable
-            // 800×560, the ratios are 1.051 and 1.061, so the scale is 1:1.061.
+            // The denominator is the larger of the width and height ratios, and designToMm
+            // millimetres of paper stand for it in drawing units. Example: WorldWidth 84100 and
+            // WidthMm 841 give designToMm 0.01; with WorldHeight 59400 and usable 800×560, the
+            // ratios are 1.051 and 1.061, so the scale is 0.01:1.061, that is 1:106.1.
             double denom = Math.Max(designW * designToMm / usableW, designH * designToMm / usableH);
             if (denom < 1e-6) denom = 1;
 
             validator.SetUseStandardScale(settings, false);
-            validator.SetCustomPrintScale(settings, new CustomScale(1, denom));
+            validator.SetCustomPrintScale(settings, new CustomScale(designToMm, denom));
         }
 
         /// <summary>
