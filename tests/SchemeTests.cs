@@ -188,6 +188,26 @@ namespace JalvoNia.Tests
         }
 
         [Fact]
+        public void EpsTemplateWithFileOutputOffDeploysSetToFileOutput()
+        {
+            string template = Path.Combine(Path.GetDirectoryName(typeof(AcadSession).Assembly.Location), "Resources", "Plotters", "JALVONIA EPS.pc3");
+            byte[] kept = File.ReadAllBytes(template);
+            try
+            {
+                File.WriteAllBytes(template, PlotterFiles.Pack(PlotterFiles.ReadText(kept)
+                    .Replace("file_only=TRUE", "file_only=FALSE").Replace("plot_to_file=TRUE", "plot_to_file=FALSE")));
+                File.Delete(Path.Combine(PlotterFiles.PlottersFolder, "JALVONIA EPS.pc3"));
+                new AcadSession().EnsureVirtualFilePlotters();
+                Dictionary<string, string> fields = PlotterFiles.Fields(PlotterFiles.ReadText(File.ReadAllBytes(Path.Combine(PlotterFiles.PlottersFolder, "JALVONIA EPS.pc3"))));
+                Assert.Equal(new[] { "TRUE", "TRUE" }, new[] { fields["file_only"], fields["plot_to_file"] });
+            }
+            finally
+            {
+                File.WriteAllBytes(template, kept);
+            }
+        }
+
+        [Fact]
         public void AddPlotterWizardWithoutAddplwizSaysWhereToFindIt()
         {
             var shown = TestHost.Dialogs(() => new AcadSession().TryOpenAddPlotterWizard());

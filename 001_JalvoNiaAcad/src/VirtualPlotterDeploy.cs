@@ -307,8 +307,9 @@ namespace JalvoNia.Acad
 
             if (needFileIoPatch)
             {
-                changed |= ReplaceAsciiEqual(rawPatched, "plot_to_file=FALSE", "plot_to_file=TRUE");
-                changed |= ReplaceAsciiEqual(rawPatched, "file_only=FALSE", "file_only=TRUE");
+                // A trailing space keeps find and replace the same length.
+                changed |= ReplaceAsciiEqual(rawPatched, "plot_to_file=FALSE", "plot_to_file=TRUE ");
+                changed |= ReplaceAsciiEqual(rawPatched, "file_only=FALSE", "file_only=TRUE ");
                 changed |= ReplaceAsciiEqual(rawPatched, "portname=\"COM4", "portname=\"FILE");
                 changed |= ReplaceAsciiEqual(rawPatched, "portname=\"LPT1", "portname=\"FILE");
                 // Two spaces keep find and replace the same length. ReplaceAsciiEqual does nothing
@@ -608,8 +609,9 @@ namespace JalvoNia.Acad
         }
 
         /// <summary>
-        /// Overwrites the value only when the existing text has exactly the new value's length, so
-        /// the buffer size never changes. The value must begin within 120 chars of the name.
+        /// Overwrites the value only when it fits the existing text, padded with spaces to that
+        /// length, so the buffer size never changes. The value must begin within 120 chars of the
+        /// name.
         /// </summary>
         private static bool ReplaceNamedCustomBoolByte(byte[] raw, string name, string value)
         {
@@ -636,6 +638,7 @@ namespace JalvoNia.Acad
                 end = s.Length;
             }
             string cur = s.Substring(start, end - start);
+            value = value.PadRight(cur.Length);
             if (cur.Length != value.Length)
             {
                 return false;
