@@ -272,7 +272,7 @@ namespace JalvoNia.Acad
                     Autodesk.AutoCAD.DatabaseServices.Layout lay = (Autodesk.AutoCAD.DatabaseServices.Layout)tr.GetObject(id, Autodesk.AutoCAD.DatabaseServices.OpenMode.ForRead);
                     // Works on a copy of the layout's settings, so the layout's own device and
                     // paper stay unchanged.
-                    PlotSettings work = new PlotSettings(lay.ModelType);
+                    using PlotSettings work = new PlotSettings(lay.ModelType);
                     work.CopyFrom(lay);
                     PlotSettingsValidator v = PlotSettingsValidator.Current;
                     try { v.SetPlotConfigurationName(work, device, null); v.RefreshLists(work); }

@@ -135,7 +135,7 @@ namespace JalvoNia.Acad
             }
             PlotJob job = _job;
             IPlotLog log = _log;
-            Document doc = Application.DocumentManager.MdiActiveDocument;
+            Document doc = _doc;
             try
             {
                 // The file is deleted after reading. An empty line or CANCEL in any letter case
@@ -167,7 +167,7 @@ namespace JalvoNia.Acad
                 double y2 = double.Parse(parts[3], System.Globalization.CultureInfo.InvariantCulture);
                 Point3d p1 = new Point3d(x1, y1, 0);
                 Point3d p2 = new Point3d(x2, y2, 0);
-                // Uses the document active now, not the one stored by Begin.
+                // Uses the document stored by Begin, where the points were picked.
                 bool ok = AcadSession.CompleteLtFrameSelect(doc, job, log, p1, p2);
                 Finish(ok, null);
             }

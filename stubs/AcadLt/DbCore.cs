@@ -362,9 +362,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string Name { get; }
     }
 
-    public abstract class DBObject
+    public abstract class DBObject : IDisposable
     {
         private bool _erased;
+
+        /// <summary>Nothing to release: the stand-in's objects hold no native memory.</summary>
+        public void Dispose()
+        {
+        }
 
         public ObjectId ObjectId { get; private set; }
         public ObjectId OwnerId { get; internal set; }
