@@ -319,16 +319,21 @@ TEXT 200,150 5 'x'
             Assert.Equal(expected, PlotRunnerPrivate("AutoMedia", PlotSettingsValidator.Current, settings, sheet, scheme));
         }
 
-        // A 1:100 A1 frame (84100 × 59400 units) fitted with a -5 mm margin on A1 paper plots at
-        // about 1:106 in drawing units per millimetre, not at its paper size.
-        [Fact]
-        public void FitWithNegativeMarginScalesDrawingUnitsToPaper()
+        // A 1:100 A1 frame (84100 × 59400 units) is scaled in drawing units per millimetre: fitted
+        // with a -5 mm margin on A1 it plots at about 1:103; at 1:1 of its paper size (1:100) it
+        // overflows A3 and falls back to fit.
+        [Theory]
+        [InlineData("ISO_A1_(841.00_x_594.00_MM)", 0, -5, "1:103")]
+        [InlineData("ISO_A3_(420.00_x_297.00_MM)", 100, 0, "ScaleToFit")]
+        public void ScaleOfAFrameDrawnAt1To100IsInDrawingUnitsPerMillimetre(string paper, double denominator, double margin, string expected)
         {
             var settings = new PlotSettings(true);
-            PlotSettingsValidator.Current.SetPlotConfigurationName(settings, "DWG To PDF.pc3", "ISO_A1_(841.00_x_594.00_MM)");
-            var sheet = new PlotSheet { MaxX = 84100, MaxY = 59400, WidthMm = 841, HeightMm = 594 };
-            PlotRunnerPrivate("ApplyFitScale", PlotSettingsValidator.Current, settings, sheet, -5.0);
-            Assert.InRange(1 / settings.CustomPrintScale.ScaleFactor, 100, 115);
+            PlotSettingsValidator.Current.SetPlotConfigurationName(settings, "DWG To PDF.pc3", paper);
+            var sheet = new PlotSheet { MaxX = 84100, MaxY = 59400, WidthMm = 841, HeightMm = 594, ScaleDenominator = denominator };
+            var scheme = new PlotScheme();
+            scheme.Advanced.MarginMm = margin;
+            PlotRunnerPrivate("ApplyScale", PlotSettingsValidator.Current, settings, sheet, scheme);
+            Assert.Equal(expected, settings.UseStandardScale ? settings.StdScaleType.ToString() : "1:" + Math.Round(1 / settings.CustomPrintScale.ScaleFactor));
         }
 
         // Image paper lies the wanted way (PlotTests cover the frame-against-paper rule): the

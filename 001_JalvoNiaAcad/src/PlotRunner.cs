@@ -1887,10 +1887,11 @@ namespace JalvoNia.Acad
             needX = 0;
             needY = 0;
             if (settings == null || sheet == null || denominator <= 0) return false;
-            // The need is the sheet's millimetre size divided by the denominator. Example: 841 mm
-            // at 1:2 needs 420.5 mm. Under 1 mm returns false, so no overflow is reported.
-            needX = sheet.WidthMm / denominator;
-            needY = sheet.HeightMm / denominator;
+            // The need is the sheet's size in drawing units divided by the denominator, which is in
+            // drawing units per millimetre. Example: 841 units at 1:2 needs 420.5 mm. Under 1 mm
+            // returns false, so no overflow is reported.
+            needX = sheet.WorldWidth / denominator;
+            needY = sheet.WorldHeight / denominator;
             if (needX < 1 || needY < 1) return false;
             double paperW;
             double paperH;
