@@ -151,18 +151,18 @@ namespace JalvoNia.Acad
             _plotDeviceCache = new List<string>(devices);
             _plotDeviceCacheTick = Environment.TickCount;
 
-            List<string> boundle = new List<string>();
+            List<string> kept = new List<string>();
             for (int i = 0; i < devices.Count; i++)
             {
                 string n = devices[i];
                 // The bundled-template check runs first. Probing and deletion apply only to names
                 // it does not match.
-                if (IsBundledPltEpsTemplate(n)) boundle.Add(n);
+                if (IsBundledPltEpsTemplate(n)) kept.Add(n);
                 else if (IsAutoDeployedPltEpsName(n) && !ProbePlotDevice(n))
                     TryDeletePlotterPc3(n);
-                else boundle.Add(n);
+                else kept.Add(n);
             }
-            return boundle;
+            return kept;
         }
 
         private static bool IsBundledPltEpsTemplate(string name)
@@ -555,14 +555,14 @@ namespace JalvoNia.Acad
 
         private static bool TryPickTitleSamplesCore(Editor editor, RecognitionSettings settings)
         {
-            PromptPointResult a = editor.GetPoint("\n图号区域第一角点");
-            if (a.Status != PromptStatus.OK) return false;
-            PromptPointResult b = editor.GetCorner(new PromptCornerOptions("\n图号区域对角点", a.Value));
-            if (b.Status != PromptStatus.OK) return false;
-            PromptPointResult n = editor.GetPoint("\n图名区域第一角点");
-            if (n.Status != PromptStatus.OK) return false;
-            PromptPointResult m = editor.GetCorner(new PromptCornerOptions("\n图名区域对角点", n.Value));
-            if (m.Status != PromptStatus.OK) return false;
+            PromptPointResult numberFirst = editor.GetPoint("\n图号区域第一角点");
+            if (numberFirst.Status != PromptStatus.OK) return false;
+            PromptPointResult numberSecond = editor.GetCorner(new PromptCornerOptions("\n图号区域对角点", numberFirst.Value));
+            if (numberSecond.Status != PromptStatus.OK) return false;
+            PromptPointResult nameFirst = editor.GetPoint("\n图名区域第一角点");
+            if (nameFirst.Status != PromptStatus.OK) return false;
+            PromptPointResult nameSecond = editor.GetCorner(new PromptCornerOptions("\n图名区域对角点", nameFirst.Value));
+            if (nameSecond.Status != PromptStatus.OK) return false;
             PromptPointResult boxFirst = editor.GetPoint("\n图框第一角点");
             if (boxFirst.Status != PromptStatus.OK) return false;
             PromptPointResult boxSecond = editor.GetCorner(new PromptCornerOptions("\n图框对角点", boxFirst.Value));
@@ -576,10 +576,10 @@ namespace JalvoNia.Acad
             // cancel before this point also stores nothing.
             if (width < 1 || height < 1) return false;
 
-            Point3d a1 = ToWorld(editor, a.Value), a2 = ToWorld(editor, b.Value);
-            Point3d n1 = ToWorld(editor, n.Value), n2 = ToWorld(editor, m.Value);
-            StoreSample(a1, a2, minX, minY, width, height, true, settings);
-            StoreSample(n1, n2, minX, minY, width, height, false, settings);
+            Point3d number1 = ToWorld(editor, numberFirst.Value), number2 = ToWorld(editor, numberSecond.Value);
+            Point3d name1 = ToWorld(editor, nameFirst.Value), name2 = ToWorld(editor, nameSecond.Value);
+            StoreSample(number1, number2, minX, minY, width, height, true, settings);
+            StoreSample(name1, name2, minX, minY, width, height, false, settings);
             return true;
         }
 
@@ -704,13 +704,13 @@ namespace JalvoNia.Acad
 
         private static bool SelectFramesByCorners(Document doc, Editor editor, PlotJob job, IPlotLog log)
         {
-            PromptPointOptions p1 = new PromptPointOptions("\n指定框选第一个角点");
-            p1.AllowNone = false;
-            PromptPointResult first = editor.GetPoint(p1);
+            PromptPointOptions options = new PromptPointOptions("\n指定框选第一个角点");
+            options.AllowNone = false;
+            PromptPointResult first = editor.GetPoint(options);
             if (first.Status != PromptStatus.OK) throw new System.InvalidOperationException("已取消");
-            PromptCornerOptions c2 = new PromptCornerOptions("\n指定对角点（从左向右=窗口，从右向左=窗交）", first.Value);
-            c2.AllowNone = false;
-            PromptPointResult second = editor.GetCorner(c2);
+            PromptCornerOptions corner = new PromptCornerOptions("\n指定对角点（从左向右=窗口，从右向左=窗交）", first.Value);
+            corner.AllowNone = false;
+            PromptPointResult second = editor.GetCorner(corner);
             if (second.Status != PromptStatus.OK) throw new System.InvalidOperationException("已取消");
             if (Math.Abs(first.Value.X - second.Value.X) < 1e-9 || Math.Abs(first.Value.Y - second.Value.Y) < 1e-9)
                 throw new System.InvalidOperationException("框选范围无效");
@@ -850,9 +850,9 @@ namespace JalvoNia.Acad
                 int show = 0;
                 for (int i = 0; i < lines.Length && show < 6; i++)
                 {
-                    string L = lines[i].Trim();
-                    if (L.Length == 0) continue;
-                    if (show == 0) s += " @ " + L; else s += " / " + L;
+                    string line = lines[i].Trim();
+                    if (line.Length == 0) continue;
+                    if (show == 0) s += " @ " + line; else s += " / " + line;
                     show++;
                 }
             }
@@ -1056,13 +1056,13 @@ namespace JalvoNia.Acad
             if (_plotDoc == null || !string.Equals(_plotDocKey, key, StringComparison.OrdinalIgnoreCase))
             {
                 ClosePlotDoc();
-                bool o;
-                _plotDoc = OpenRead(key, out o);
-                _plotDocOpened = o;
+                bool opened;
+                _plotDoc = OpenRead(key, out opened);
+                _plotDocOpened = opened;
                 _plotDocKey = key;
                 if (_plotDoc == null) throw new System.InvalidOperationException("无法打开图纸");
                 Activate(_plotDoc);
-                if (o && _plotLog != null) NoteFonts(_plotDoc, _plotLog);
+                if (opened && _plotLog != null) NoteFonts(_plotDoc, _plotLog);
             }
             else Activate(_plotDoc);
 
@@ -1125,15 +1125,15 @@ namespace JalvoNia.Acad
                 {
                     long sz = 0;
                     try { if (!TextUtil.IsBlank(path) && File.Exists(path)) sz = new FileInfo(path).Length; } catch { }
-                    string fail1 = PdfMerger.OutputFailStatus(fmt);
+                    string failStatus = PdfMerger.OutputFailStatus(fmt);
                     // 极小残片：批脚本已结束但结果不可用
                     if (!busy && elapsed > 15000 && sz > 0 && sz < 64)
                     {
                         s.State = SheetState.Failed;
-                        s.Status = fail1;
+                        s.Status = failStatus;
                         fail++;
                         PreviewTrace("plot-lt-batch-fail-tiny size=" + sz + " " + path);
-                        if (_plotLog != null) _plotLog.Error(path + " " + fail1);
+                        if (_plotLog != null) _plotLog.Error(path + " " + failStatus);
                         continue;
                     }
                     // When the command has ended and 120 s have passed with no usable output, the
@@ -1287,7 +1287,7 @@ namespace JalvoNia.Acad
             // the queue was running.
             try { Autodesk.AutoCAD.ApplicationServices.Core.Application.SetSystemVariable("BACKGROUNDPLOT", 0); } catch { }
 
-            bool trust;
+            bool canSend;
             if (_plotPendingSheet != null && !TextUtil.IsBlank(_plotPendingPdf))
             {
                 if (_plotState != null)
@@ -1429,7 +1429,7 @@ namespace JalvoNia.Acad
                 }
             }
 
-            trust = false;
+            canSend = false;
             bool ltCmdBusy = IsLtCommandBusy();
             if (_plotPendingSheet == null && ltCmdBusy)
             {
@@ -1444,15 +1444,15 @@ namespace JalvoNia.Acad
             }
             // The next command may be sent only when no sheet is pending, no command is active,
             // and the gap set after the last success or retry has passed.
-            trust = (_plotPendingSheet == null) && (!ltCmdBusy) && (System.DateTime.UtcNow >= _plotLtGapUntil);
-            PreviewTrace("plot-yield-lt-cmd free=" + trust + " cmdBusy=" + ltCmdBusy
+            canSend = (_plotPendingSheet == null) && (!ltCmdBusy) && (System.DateTime.UtcNow >= _plotLtGapUntil);
+            PreviewTrace("plot-yield-lt-cmd free=" + canSend + " cmdBusy=" + ltCmdBusy
                 + " gapLeftMs=" + System.Math.Max(0, (_plotLtGapUntil - System.DateTime.UtcNow).TotalMilliseconds).ToString("0"));
             // Ends the queue on a stored error, missing state, a cancel request, or when every
             // sheet has been handled. It waits up to 15 s for an active command to end before
             // cancelling it.
             if (_plotError != null || _plotState == null || _plotState.CancelRemaining || _plotQueue == null || _plotIndex >= _plotQueue.Count)
             {
-                if (!trust)
+                if (!canSend)
                 {
                     if ((System.DateTime.UtcNow - _plotYieldStart).TotalMilliseconds < 15000)
                     {
@@ -1474,12 +1474,12 @@ namespace JalvoNia.Acad
                 NotifyPlotFinished(state, err);
                 return;
             }
-            if (!trust)
+            if (!canSend)
             {
                 // After 120 s without the engine becoming free, every sheet from the current index
                 // on is marked failed and the queue is closed.
                 int giveup = 120000;
-                if (!trust)
+                if (!canSend)
                 {
                     if ((System.DateTime.UtcNow - _plotYieldStart).TotalMilliseconds > giveup)
                     {
@@ -1489,14 +1489,14 @@ namespace JalvoNia.Acad
                                 _plotQueue[t].State = SheetState.Failed;
                                 _plotQueue[t].Status = "打印引擎超时占用";
                             }
-                            PlotRunState s0 = _plotState;
-                            System.Exception e0 = _plotError;
+                            PlotRunState state = _plotState;
+                            System.Exception err = _plotError;
                             FinishPlotQueue();
-                            NotifyPlotFinished(s0, e0);
+                            NotifyPlotFinished(state, err);
                             return;
                     }
                 }
-                if (!trust)
+                if (!canSend)
                 {
                     if (_plotState != null)
                     {
@@ -1662,10 +1662,10 @@ namespace JalvoNia.Acad
             if (_plotDoc == null || !string.Equals(_plotDocKey, key, StringComparison.OrdinalIgnoreCase))
             {
                 ClosePlotDoc();
-                bool o; _plotDoc = OpenRead(key, out o); _plotDocOpened = o; _plotDocKey = key;
+                bool opened; _plotDoc = OpenRead(key, out opened); _plotDocOpened = opened; _plotDocKey = key;
                 if (_plotDoc == null) throw new System.InvalidOperationException("无法打开图纸");
                 Activate(_plotDoc);
-                if (o) NoteFonts(_plotDoc, log);
+                if (opened) NoteFonts(_plotDoc, log);
             }
             else Activate(_plotDoc);
             try { ClearHighlight(); } catch { }
@@ -2210,11 +2210,11 @@ namespace JalvoNia.Acad
             // A degenerate frame uses a span of 1, so the marks still have a size.
             if (span < 1e-6) span = 1.0;
             double width = span * (active ? 0.012 : 0.006);
-            double stroke = Math.Max(span * (active ? 0.005 : 0.0025), span * 0.001);
-            int layers = active ? 5 : 2;
-            for (int i = 0; i < layers; i++)
+            double ringSpacing = Math.Max(span * (active ? 0.005 : 0.0025), span * 0.001);
+            int rings = active ? 5 : 2;
+            for (int i = 0; i < rings; i++)
             {
-                double o = i * stroke;
+                double o = i * ringSpacing;
                 Polyline pl = new Polyline();
                 pl.AddVertexAt(0, new Point2d(sheet.MinX - o, sheet.MinY - o), 0, width, width);
                 pl.AddVertexAt(1, new Point2d(sheet.MaxX + o, sheet.MinY - o), 0, width, width);
