@@ -871,7 +871,7 @@ namespace JalvoNia.Acad
                 if (owner != null && !owner.IsDisposed && !owner.Visible) owner.Show();
             };
             if (owner != null && !owner.IsDisposed && owner.IsHandleCreated)
-                owner.BeginInvoke((Delegate)show);
+                owner.BeginInvoke(show);
             else
                 show();
         }
@@ -1827,7 +1827,7 @@ namespace JalvoNia.Acad
             // BeginInvoke runs the finish step on the window's thread after the current handler
             // returns. Without a live handle, it runs in place.
             if (owner != null && !owner.IsDisposed && owner.IsHandleCreated)
-                owner.BeginInvoke((Delegate)finish);
+                owner.BeginInvoke(finish);
             else
                 finish();
         }
