@@ -865,8 +865,7 @@ namespace JalvoNia.Acad
             {
                 if (error != null)
                 {
-                    string msg = DescribeError(error);
-                    MessageBox.Show(owner, msg, "JALVONIA");
+                    MessageBox.Show(owner, DescribeError(error), "JALVONIA");
                 }
                 if (owner != null && !owner.IsDisposed && !owner.Visible) owner.Show();
             };
