@@ -642,12 +642,12 @@ namespace JalvoNia.Acad
                         ImageRasterMedia.ScaleToDriverMillimeters(rawW, rawH, dpi, out driverW, out driverH);
                         // The first argument selects the PNG variant when the format is PNG or the
                         // device name contains "png". Otherwise the JPG variant is used.
-                        bool rasterLit = RasterPaperFile.Ensure(
+                        bool rasterPaperReady = RasterPaperFile.Ensure(
                             scheme != null && (scheme.FileOutputFormat == FileOutputFormat.Png || (device != null && device.IndexOf("png", StringComparison.OrdinalIgnoreCase) >= 0)),
                             driverW,
                             driverH);
                         rasterHint = ImageRasterMedia.FormatCustomMmPaper(driverW, driverH);
-                        TraceStep("raster-paper-ensure " + rasterLit + " " + driverW.ToString("0.##") + "x" + driverH.ToString("0.##") + "mm");
+                        TraceStep("raster-paper-ensure " + rasterPaperReady + " " + driverW.ToString("0.##") + "x" + driverH.ToString("0.##") + "mm");
                         // PDF→光栅：自定义 UserDefinedRaster 要在驱动完全空闲后再 Refresh/写块，否则 Canonical 块名读成空
                         if (_lastPlotKind == 1)
                         {
@@ -1228,7 +1228,7 @@ namespace JalvoNia.Acad
             bool wantLand = PlotOrientation.WantLandscape(sheet, scheme);
             // Compact keeps only letters and digits, upper-cased. CJK characters count as letters,
             // so "A4 横向" becomes "A4横向".
-            string wantedDigits = Compact(wanted);
+            string wantedCompact = Compact(wanted);
             string exact = null;
             string prefix = null;
             string orientedFallback = null;
@@ -1246,9 +1246,9 @@ namespace JalvoNia.Acad
                 // 去掉编号后再比对，先精确、再带方向的中文名前缀。
                 string cleanLoc = CleanMatchLabel(locale);
                 string cleanNam = CleanMatchLabel(name);
-                if (Compact(cleanLoc) == wantedDigits || Compact(cleanNam) == wantedDigits
-                    || Compact(cleanLoc).StartsWith(wantedDigits)
-                    || Compact(cleanNam).IndexOf(wantedDigits) >= 0)
+                if (Compact(cleanLoc) == wantedCompact || Compact(cleanNam) == wantedCompact
+                    || Compact(cleanLoc).StartsWith(wantedCompact)
+                    || Compact(cleanNam).IndexOf(wantedCompact) >= 0)
                 {
                     if (prefix == null) prefix = name;
                     double pw, ph;
@@ -1258,7 +1258,7 @@ namespace JalvoNia.Acad
                             orientedFallback = name;
                     }
                 }
-                if (exact == null && Compact(name) == wantedDigits) exact = name;
+                if (exact == null && Compact(name) == wantedCompact) exact = name;
             }
             if (!TextUtil.IsBlank(orientedFallback)) return orientedFallback;
             if (!TextUtil.IsBlank(prefix)) return prefix;
@@ -1278,10 +1278,10 @@ namespace JalvoNia.Acad
                         pool.Add(n);
                 string bySize = MatchMediaByMeasuredSize(validator, settings, pool, cw, ch, wantLand);
                 if (!TextUtil.IsBlank(bySize)) return bySize;
-                PlotSheet wanted2 = new PlotSheet();
-                wanted2.WidthMm = cw;
-                wanted2.HeightMm = ch;
-                string nearest = NearestMedia(validator, settings, pool, wanted2);
+                PlotSheet wantedSheet = new PlotSheet();
+                wantedSheet.WidthMm = cw;
+                wantedSheet.HeightMm = ch;
+                string nearest = NearestMedia(validator, settings, pool, wantedSheet);
                 if (!TextUtil.IsBlank(nearest)) return nearest;
                 return MediaPicker.Pick(pool, Math.Max(cw, ch), Math.Min(cw, ch));
             }
@@ -1299,8 +1299,8 @@ namespace JalvoNia.Acad
             // therefore changed inside the loop, and the media name read before the loop is put
             // back afterwards.
             if (names == null || names.Count == 0 || widthMm <= 0 || heightMm <= 0) return null;
-            string keepDevice = null;
-            try { keepDevice = settings.CanonicalMediaName; }
+            string savedMedia = null;
+            try { savedMedia = settings.CanonicalMediaName; }
             catch (Exception) { }
             string best = null;
             double bestScore = double.MaxValue;
@@ -1335,9 +1335,9 @@ namespace JalvoNia.Acad
                 }
                 catch (Exception) { }
             }
-            if (!TextUtil.IsBlank(keepDevice))
+            if (!TextUtil.IsBlank(savedMedia))
             {
-                try { validator.SetCanonicalMediaName(settings, keepDevice); }
+                try { validator.SetCanonicalMediaName(settings, savedMedia); }
                 catch (Exception) { }
             }
             return best;
@@ -1608,10 +1608,10 @@ namespace JalvoNia.Acad
                                 if (wantPngRaster && TryReadPngSize(outputPath, out ihdrW, out ihdrH))
                                 {
                                     // PNG pixel size may match in either orientation.
-                                    bool ok2 = (ihdrW == driverPx && ihdrH == driverPy)
+                                    bool sizeMatches = (ihdrW == driverPx && ihdrH == driverPy)
                                         || (ihdrW == driverPy && ihdrH == driverPx);
-                                    TraceStep("com-image-ihdr " + ihdrW + "x" + ihdrH + " want=" + driverPx + "x" + driverPy + " match=" + ok2);
-                                    if (!ok2)
+                                    TraceStep("com-image-ihdr " + ihdrW + "x" + ihdrH + " want=" + driverPx + "x" + driverPy + " match=" + sizeMatches);
+                                    if (!sizeMatches)
                                     {
                                         TraceStep("com-image-size-mismatch");
                                         return false;
@@ -2292,8 +2292,8 @@ namespace JalvoNia.Acad
             {
                 // The plot stamp is reached through the application's Preferences.Output object. A
                 // failure is reported only when turning it on.
-                object prefs = Application.AcadApplication;
-                object stamp = ComLate.Call(ComLate.Get(ComLate.Get(prefs, "Preferences"), "Output"), "GetPlotStamp", new object[0]);
+                object app = Application.AcadApplication;
+                object stamp = ComLate.Call(ComLate.Get(ComLate.Get(app, "Preferences"), "Output"), "GetPlotStamp", new object[0]);
                 ComLate.Set(stamp, "On", enabled);
             }
             catch (Exception e)
