@@ -215,8 +215,8 @@ namespace JalvoNia.Acad
                 if (ImageRasterMedia.IsImageOutput(scheme) && !IsImageDevice(scheme.DeviceName))
                 {
                     scheme.DeviceName = scheme.FileOutputFormat == FileOutputFormat.Jpg
-                        ? "JALVONIA JPG.pc3"
-                        : "JALVONIA PNG.pc3";
+                        ? VirtualPlotterDeploy.JpgPc3Name
+                        : VirtualPlotterDeploy.PngPc3Name;
                     TraceStep("device-force-image " + scheme.DeviceName);
                 }
                 TraceStep("buildinfo");
@@ -621,8 +621,8 @@ namespace JalvoNia.Acad
                 if (scheme != null && ImageRasterMedia.IsImageOutput(scheme) && !IsImageDevice(device))
                 {
                     string fallbackImageDevice = scheme.FileOutputFormat == FileOutputFormat.Jpg
-                        ? "JALVONIA JPG.pc3"
-                        : "JALVONIA PNG.pc3";
+                        ? VirtualPlotterDeploy.JpgPc3Name
+                        : VirtualPlotterDeploy.PngPc3Name;
                     TraceStep("device-fix " + device + " -> " + fallbackImageDevice);
                     device = fallbackImageDevice;
                     scheme.DeviceName = fallbackImageDevice;
@@ -932,12 +932,12 @@ namespace JalvoNia.Acad
                 string imageFirst = TryImageAutoRaster(validator, settings, sheet, scheme);
                 if (!TextUtil.IsBlank(imageFirst)) return imageFirst;
             }
-            if (sheet.MediaOverridden && sheet.MediaName == "按图幅自动")
+            if (sheet.MediaOverridden && sheet.MediaName == PlotScheme.AutoPaper)
                 return AutoMedia(validator, settings, sheet, scheme);
             if (sheet.MediaOverridden && !TextUtil.IsBlank(sheet.MediaName)
                 && sheet.MediaName.IndexOf("psk:", StringComparison.OrdinalIgnoreCase) < 0)
                 return sheet.MediaName;
-            if (!TextUtil.IsBlank(scheme.PaperMode) && scheme.PaperMode != "按图幅自动" && scheme.PaperMode != "无"
+            if (!TextUtil.IsBlank(scheme.PaperMode) && scheme.PaperMode != PlotScheme.AutoPaper && scheme.PaperMode != "无"
                 && scheme.PaperMode.IndexOf("psk:", StringComparison.OrdinalIgnoreCase) < 0)
                 return scheme.PaperMode;
             if (sheet.IsLayoutSheet)
@@ -2062,7 +2062,7 @@ namespace JalvoNia.Acad
             // The paper mode is set to auto when blank or psk:, and psk: sheet overrides are
             // cleared. The sheet changes are not restored afterwards.
             if (TextUtil.IsBlank(scheme.PaperMode) || scheme.PaperMode.IndexOf("psk:", StringComparison.OrdinalIgnoreCase) >= 0)
-                scheme.PaperMode = "按图幅自动";
+                scheme.PaperMode = PlotScheme.AutoPaper;
             if (sheet != null && sheet.MediaOverridden && !TextUtil.IsBlank(sheet.MediaName)
                 && sheet.MediaName.IndexOf("psk:", StringComparison.OrdinalIgnoreCase) >= 0)
             {
