@@ -122,11 +122,11 @@ namespace JalvoNia.Acad
             }
             if (sheet != null && sheet.MediaOverridden
                 && !TextUtil.IsBlank(sheet.MediaName)
-                && sheet.MediaName != "按图幅自动"
+                && sheet.MediaName != PlotScheme.AutoPaper
                 && sheet.MediaName.IndexOf("psk:", StringComparison.OrdinalIgnoreCase) < 0)
                 return sheet.MediaName;
             if (scheme != null && !TextUtil.IsBlank(scheme.PaperMode)
-                && scheme.PaperMode != "按图幅自动"
+                && scheme.PaperMode != PlotScheme.AutoPaper
                 && scheme.PaperMode.IndexOf("psk:", StringComparison.OrdinalIgnoreCase) < 0)
                 return scheme.PaperMode;
             return string.Empty;
