@@ -36,7 +36,7 @@ internal static partial class FrameScanner
                 // In Auto scope with PaperModel space and no block or layer names set for the
                 // chosen basis, each paper layout becomes one whole-layout sheet and no frame
                 // search runs.
-                if (job.Scope == ScopePick.Auto && settings.Space == SpaceScope.PaperModel && !settingsHasFrames(settings))
+                if (job.Scope == ScopePick.Auto && settings.Space == SpaceScope.PaperModel && !HasFrameNameFilter(settings))
                 {
                     results.Add(LayoutSheet(layout, sourceFile, results.Count));
                     continue;
@@ -93,7 +93,7 @@ internal static partial class FrameScanner
     /// True when a name filter is set for the active basis: block names for Block, layer names
     /// otherwise.
     /// </summary>
-    private static bool settingsHasFrames(RecognitionSettings settings)
+    private static bool HasFrameNameFilter(RecognitionSettings settings)
     {
         return settings.Basis == FrameBasis.Block
             ? !TextUtil.IsBlank(settings.BlockNames)
@@ -688,10 +688,10 @@ internal static partial class FrameScanner
             {
                 var entity = tr.GetObject(ids[i], OpenMode.ForRead) as Entity;
                 if (entity == null) continue;
-                Layout? item = LayoutOf(tr, db, entity);
-                if (item == null) continue;
-                if (layout == null) layout = item;
-                CollectChosen(tr, entity, Matrix3d.Identity, false, item, sourceFile, frames, edges, texts, 0, settingsLocal);
+                Layout? entityLayout = LayoutOf(tr, db, entity);
+                if (entityLayout == null) continue;
+                if (layout == null) layout = entityLayout;
+                CollectChosen(tr, entity, Matrix3d.Identity, false, entityLayout, sourceFile, frames, edges, texts, 0, settingsLocal);
             }
             // Here duplicates are cleaned before line rectangles are added, and outer-only
             // filtering always runs before blank frames are excluded. This order differs from
