@@ -974,8 +974,7 @@ namespace JalvoNia.Acad
         {
             try
             {
-                byte[] pc3 = File.ReadAllBytes(path);
-                return IsHealthyPc3Bytes(pc3);
+                return IsHealthyPc3Bytes(File.ReadAllBytes(path));
             }
             catch (Exception)
             {
@@ -1163,8 +1162,7 @@ namespace JalvoNia.Acad
         {
             try
             {
-                HostApplicationServices hs = HostApplicationServices.Current;
-                string roamable = hs.RoamableRootFolder;
+                string roamable = HostApplicationServices.Current.RoamableRootFolder;
                 if (!TextUtil.IsBlank(roamable))
                 {
                     return Path.Combine(roamable.TrimEnd('\\', '/'), "Plotters");
