@@ -320,15 +320,15 @@ namespace JalvoNia.Acad
             }
 
             string meta = MetaEncoding.GetString(rawPatched);
-            bool driverTextChanged = false;
-            driverTextChanged |= ClearForeignPmpPath(ref meta);
+            bool metaChanged = false;
+            metaChanged |= ClearForeignPmpPath(ref meta);
             if (!TextUtil.IsBlank(hdiPath) && File.Exists(hdiPath) && !DriverMatchesMeta(meta, hdiPath))
             {
                 meta = ReplaceQuotedField(meta, "driver_pathname=\"", hdiPath);
-                driverTextChanged = true;
+                metaChanged = true;
             }
 
-            if (driverTextChanged)
+            if (metaChanged)
             {
                 byte[] metaBytes = MetaEncoding.GetBytes(meta);
                 // When the edited text falls under 1800 bytes it is not used, and only the byte
