@@ -40,20 +40,20 @@ namespace JalvoNia.Acad
                         Trace("no-plotters");
                         return false;
                     }
-                    string pcsDir = Path.Combine(root, "PMP Files");
-                    if (!Directory.Exists(pcsDir))
+                    string pmpDir = Path.Combine(root, "PMP Files");
+                    if (!Directory.Exists(pmpDir))
                     {
-                        Directory.CreateDirectory(pcsDir);
+                        Directory.CreateDirectory(pmpDir);
                     }
                     string seedName = png ? "PublishToWeb PNG.pmp" : "PublishToWeb JPG.pmp";
-                    string seedPath = Path.Combine(pcsDir, seedName);
+                    string seedPath = Path.Combine(pmpDir, seedName);
                     if (!File.Exists(seedPath))
                     {
                         Trace("no-seed " + seedPath);
                         return false;
                     }
                     string pmpName = png ? "JALVONIA PNG.pmp" : "JALVONIA JPG.pmp";
-                    string pmpPath = Path.Combine(pcsDir, pmpName);
+                    string pmpPath = Path.Combine(pmpDir, pmpName);
                     string pc3Name = png ? "JALVONIA PNG.pc3" : "JALVONIA JPG.pc3";
                     string pc3Path = Path.Combine(root, pc3Name);
 
@@ -207,7 +207,7 @@ namespace JalvoNia.Acad
             // The printable area equals the full sheet with no margins. For example, 420x297 gives
             // 124740.0.
             double area = mmW * mmH;
-            string description2 = string.Format(
+            string descriptionBlock = string.Format(
                 CultureInfo.InvariantCulture,
                 "\n   {0}{{\n    caps_type=2\n    name=\"{1}\n    media_bounds_urx={2:0.0}\n    media_bounds_ury={3:0.0}\n    printable_bounds_llx=0.0\n    printable_bounds_lly=0.0\n    printable_bounds_urx={2:0.0}\n    printable_bounds_ury={3:0.0}\n    printable_area={4:0.0}\n    dimensional=TRUE\n   }}",
                 descId,
@@ -215,7 +215,7 @@ namespace JalvoNia.Acad
                 mmW,
                 mmH,
                 area);
-            text = text.Insert(descEnd, description2);
+            text = text.Insert(descEnd, descriptionBlock);
             return true;
         }
 
