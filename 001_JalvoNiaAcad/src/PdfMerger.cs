@@ -39,10 +39,9 @@ namespace JalvoNia.Acad
                         continue;
                     }
                     snaps.Add(snap);
-                    string tt = (titles != null && i < titles.Count) ? titles[i] : null;
                     // Titles are added in step with snaps, so a skipped file also drops its title
                     // and the indexes stay aligned for MergeCore.
-                    snapTitles.Add(tt);
+                    snapTitles.Add((titles != null && i < titles.Count) ? titles[i] : null);
                 }
 
                 Exception last = null;
