@@ -527,9 +527,9 @@ namespace JalvoNia.Acad
         /// <summary>创建引擎；后台仍忙时报 eBackgroundPlotInProgress。</summary>
         private static PlotEngine CreateEngineWithRetry(bool preview, int maxMs)
         {
-            // Makes one creation attempt after waiting up to a fixed 2500 ms. If the engine is
+            // Makes one creation attempt after waiting up to maxMs. If the engine is
             // still busy after that wait, creation is not attempted.
-            WaitUntilEngineFree(2500, false);
+            WaitUntilEngineFree(maxMs, false);
             try { Application.SetSystemVariable("BACKGROUNDPLOT", 0); } catch (Exception) { }
             try
             {
