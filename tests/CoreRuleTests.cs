@@ -26,15 +26,6 @@ namespace JalvoNia.Tests
             TestHost.Load();
         }
 
-        private sealed class Log : IPlotLog
-        {
-            public readonly List<string> Lines = new List<string>();
-
-            public void Info(string message) { Lines.Add(message); }
-
-            public void Error(string message) { Lines.Add("ERR " + message); }
-        }
-
         private static string Drawing(string name, string body)
         {
             string dir = Path.Combine(TestHost.WorkDir, "rules");

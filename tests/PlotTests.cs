@@ -25,13 +25,6 @@ namespace JalvoNia.Tests
             TestHost.Load();
         }
 
-        private sealed class Log : IPlotLog
-        {
-            public readonly List<string> Lines = new List<string>();
-            public void Info(string message) { Lines.Add(message); }
-            public void Error(string message) { Lines.Add("ERR " + message); }
-        }
-
         private static PlotScheme Scheme(string folder)
         {
             return new PlotScheme { DirectoryPreset = DirectoryPreset.Custom, CustomDirectory = Path.Combine(TestHost.WorkDir, folder) };

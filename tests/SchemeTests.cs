@@ -20,12 +20,6 @@ namespace JalvoNia.Tests
             TestHost.Load();
         }
 
-        private sealed class Log : IPlotLog
-        {
-            public void Info(string m) { }
-            public void Error(string m) { }
-        }
-
         private static IEnumerable<Control> All(Control parent)
         {
             foreach (Control c in parent.Controls)

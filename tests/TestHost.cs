@@ -9,6 +9,16 @@ using Xunit;
 
 namespace JalvoNia.Tests
 {
+    /// <summary>The plot log the tests hand to the plug-in; errors are kept with an "ERR " prefix.</summary>
+    internal sealed class Log : JalvoNia.Core.IPlotLog
+    {
+        public readonly List<string> Lines = new List<string>();
+
+        public void Info(string message) { Lines.Add(message); }
+
+        public void Error(string message) { Lines.Add("ERR " + message); }
+    }
+
     /// <summary>
     /// Starts the AutoCAD LT stand-in once for the whole run, as AcadLt.exe does: the sample
     /// drawing is opened, then JalvoNia.Acad.dll is loaded from the test folder.
